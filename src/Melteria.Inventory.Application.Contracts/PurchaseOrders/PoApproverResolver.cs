@@ -1,0 +1,12 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace Melteria.Inventory.PurchaseOrders;
+
+public interface IPoApproverResolver
+{
+    Task<List<PoApproverDto>> GetApproversAsync();
+
+    Task<HashSet<Guid>> GetApproverUserIdsAsync();
+}
