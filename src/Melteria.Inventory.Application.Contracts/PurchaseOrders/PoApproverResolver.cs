@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Melteria.Shared.Contracts.PurchaseOrders;
 
 namespace Melteria.Inventory.PurchaseOrders;
 

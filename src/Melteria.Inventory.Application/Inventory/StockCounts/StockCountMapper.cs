@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Melteria.Inventory.Domain.StockCounts;
 
 namespace Melteria.Inventory.StockCounts;
 

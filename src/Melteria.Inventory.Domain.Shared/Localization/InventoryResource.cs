@@ -1,0 +1,5 @@
+namespace Melteria.Inventory.Localization;
+
+public class InventoryResource
+{
+}

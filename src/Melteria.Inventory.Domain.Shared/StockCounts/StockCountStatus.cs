@@ -1,0 +1,7 @@
+namespace Melteria.Inventory.StockCounts;
+
+public enum StockCountStatus
+{
+    Counting,
+    Closed
+}

@@ -1,0 +1,7 @@
+namespace Melteria.Inventory.StockMovements;
+
+public enum StockMovementStatus
+{
+    Applied,
+    Reversed
+}

@@ -1,0 +1,9 @@
+namespace Melteria.Inventory.StockMovements;
+
+public enum StockMovementType
+{
+    Receipt,
+    Issue,
+    Adjustment,
+    Transfer
+}

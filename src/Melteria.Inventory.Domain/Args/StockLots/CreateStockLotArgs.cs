@@ -1,0 +1,11 @@
+namespace Melteria.Inventory.Args.StockLots;
+
+public class CreateStockLotArgs
+{
+    public Guid Id { get; set; }
+    public Guid ConsumableId { get; set; }
+    public Guid BranchId { get; set; }
+    public string LotNumber { get; set; }
+    public DateTime? ExpiryDate { get; set; }
+    public decimal OnHandQuantity { get; set; }
+}

@@ -1,0 +1,7 @@
+using Volo.Abp.Modularity;
+
+namespace Melteria.Inventory;
+
+public class InventoryDomainModule : AbpModule
+{
+}
