@@ -87,11 +87,12 @@ public class AbpServiceConvention : IApplicationModelConvention
 
         var hasId = action.Parameters.Any(IsIdParameter);
         var template = $"api/app/{controllerName}" + (hasId ? "/{id}" : "") + (rest.Length > 0 ? "/" + Kebab(rest) : "");
+        var selector = action.Selectors[0];
         action.Selectors.Clear();
-        var selector = new SelectorModel { AttributeRouteModel = new AttributeRouteModel(new RouteAttribute(template)) };
+        action.Selectors.Add(selector);
+        selector.AttributeRouteModel = new AttributeRouteModel(new RouteAttribute(template));
         selector.ActionConstraints.Add(new HttpMethodActionConstraint([verb]));
         selector.EndpointMetadata.Add(new HttpMethodMetadata([verb]));
-        action.Selectors.Add(selector);
 
         foreach (var parameter in action.Parameters)
         {
