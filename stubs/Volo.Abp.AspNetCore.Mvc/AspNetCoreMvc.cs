@@ -167,6 +167,6 @@ public class AbpUowActionFilter(ILogger<AbpUowActionFilter> logger) : IAsyncActi
         }
     }
 
-    internal static ObjectResult Error(int statusCode, string code, string message)
+    private static ObjectResult Error(int statusCode, string code, string message)
         => new(new { error = new { code, message } }) { StatusCode = statusCode };
 }

@@ -117,10 +117,6 @@ namespace Volo.Abp.Users
 
     public class CurrentUser(IHttpContextAccessor httpContextAccessor) : ICurrentUser
     {
-        public ClaimsPrincipal Principal => httpContextAccessor.HttpContext?.User;
-
-        public Guid? Id => Guid.TryParse(Principal?.FindFirst(ClaimTypes.NameIdentifier)?.Value, out var id) ? id : null;
-
-        public string FindClaimValue(string type) => Principal?.FindFirst(type)?.Value;
+        public Guid? Id => Guid.TryParse(httpContextAccessor.HttpContext?.User.FindFirst(ClaimTypes.NameIdentifier)?.Value, out var id) ? id : null;
     }
 }

@@ -33,7 +33,13 @@ public class JsonStringLocalizer : IStringLocalizer
         => _texts.TryGetValue(name, out var value) ? new LocalizedString(name, value) : new LocalizedString(name, name, true);
 
     public LocalizedString this[string name, params object[] arguments]
-        => new(name, string.Format(this[name].Value, arguments), this[name].ResourceNotFound);
+    {
+        get
+        {
+            var text = this[name];
+            return new LocalizedString(name, string.Format(text.Value, arguments), text.ResourceNotFound);
+        }
+    }
 
     public IEnumerable<LocalizedString> GetAllStrings(bool includeParentCultures)
         => _texts.Select(t => new LocalizedString(t.Key, t.Value));

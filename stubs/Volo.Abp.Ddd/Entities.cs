@@ -20,12 +20,7 @@ namespace Volo.Abp.Domain.Entities
         public EntityNotFoundException(Type entityType, object id)
             : base($"There is no such an entity. Entity type: {entityType.FullName}, id: {id}")
         {
-            EntityType = entityType;
-            Id = id;
         }
-
-        public Type EntityType { get; }
-        public object Id { get; }
     }
 }
 

@@ -22,7 +22,6 @@ namespace Volo.Abp.EntityFrameworkCore
         protected AbpDbContext(DbContextOptions<TDbContext> options) : base(options)
         {
             ChangeTracker.Tracked += (_, e) => { if (e.Entry.State == EntityState.Added) ApplyConcepts(e.Entry); };
-            ChangeTracker.StateChanged += (_, e) => { if (e.NewState == EntityState.Added) ApplyConcepts(e.Entry); };
         }
 
         private void ApplyConcepts(EntityEntry entry)

@@ -71,11 +71,13 @@ public class InventoryHost : WebApplicationFactory<Program>
     public Task<JsonElement> ReceiveAsync(string consumableId, decimal qty, string lotNumber, string expiry = null, string branchId = BranchA)
         => OkAsync(HttpMethod.Post, "stock-movement/receive", body: new { branchId, consumableId, lotNumber, expiryDate = expiry, qty });
 
+    public async Task<decimal> OnHandAsync(string lotId)
+        => (await OkAsync(HttpMethod.Get, $"stock-lot/{lotId}")).GetProperty("onHandQuantity").GetDecimal();
+
     public async Task<IConnection> ConnectBrokerAsync() => await new ConnectionFactory { HostName = "localhost" }.CreateConnectionAsync();
 
     public async Task PublishAsync(string eventName, object eventData)
     {
-        Assert.NotNull(Services);
         await using var connection = await ConnectBrokerAsync();
         await using var channel = await connection.CreateChannelAsync();
         await channel.BasicPublishAsync(ExchangeName, "Melteria.Inventory.DistributedEvents." + eventName,

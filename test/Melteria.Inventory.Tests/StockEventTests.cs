@@ -25,9 +25,6 @@ public class StockEventTests(InventoryHost host)
         => InventoryHost.EventuallyAsync(async () => (await host.OkAsync(Get, $"stock-movement?ConsumableId={consumableId}"))
             .GetProperty("items").EnumerateArray().ToArray(), done);
 
-    private async Task<decimal> OnHandAsync(string lotId)
-        => (await host.OkAsync(Get, $"stock-lot/{lotId}")).GetProperty("onHandQuantity").GetDecimal();
-
     private static int CountReversed(JsonElement[] movements) => movements.Count(m => m.GetProperty("status").GetInt32() == 1);
 
     [Fact]
@@ -41,7 +38,7 @@ public class StockEventTests(InventoryHost host)
         var movements = await MovementsAsync(consumableId, m => m.Length == 2);
         var issue = movements.Single(m => m.GetProperty("isAutoDecrement").GetBoolean());
         Assert.Equal((2m, orderServiceId.ToString(), lotId), (issue.GetProperty("qty").GetDecimal(), issue.GetProperty("orderServiceId").GetString(), issue.GetProperty("lotId").GetString()));
-        Assert.Equal(8m, await OnHandAsync(lotId));
+        Assert.Equal(8m, await host.OnHandAsync(lotId));
     }
 
     [Fact]
@@ -56,7 +53,7 @@ public class StockEventTests(InventoryHost host)
 
         var movements = await MovementsAsync(consumableId, m => CountReversed(m) == 1);
         Assert.Equal(3, movements.Length);
-        Assert.Equal(10m, await OnHandAsync(lotId));
+        Assert.Equal(10m, await host.OnHandAsync(lotId));
     }
 
     [Fact]
@@ -67,11 +64,11 @@ public class StockEventTests(InventoryHost host)
         await PerformAsync(Guid.NewGuid(), orderId);
         await PerformAsync(Guid.NewGuid(), orderId);
         await MovementsAsync(consumableId, m => m.Length == 3);
-        Assert.Equal(6m, await OnHandAsync(lotId));
+        Assert.Equal(6m, await host.OnHandAsync(lotId));
 
         await host.PublishAsync("OrderStockReversalEto", new { OrderId = orderId });
 
         await MovementsAsync(consumableId, m => CountReversed(m) == 2);
-        Assert.Equal(10m, await OnHandAsync(lotId));
+        Assert.Equal(10m, await host.OnHandAsync(lotId));
     }
 }

@@ -9,9 +9,6 @@ public class StockTests(InventoryHost host)
     private static (string Lot, decimal Qty)[] Legs(JsonElement movements)
         => movements.EnumerateArray().Select(m => (m.GetProperty("lotId").GetString(), m.GetProperty("qty").GetDecimal())).ToArray();
 
-    private async Task<decimal> OnHandAsync(string lotId)
-        => (await host.OkAsync(Get, $"stock-lot/{lotId}")).GetProperty("onHandQuantity").GetDecimal();
-
     [Fact]
     public async Task Lots_are_issued_earliest_expiry_first_and_never_go_negative()
     {
@@ -21,7 +18,7 @@ public class StockTests(InventoryHost host)
 
         var issued = await host.OkAsync(Post, "stock-movement/issue", body: new { branchId = InventoryHost.BranchA, consumableId, qty = 7 });
         Assert.Equal([(early, 2m), (late, 3m), (null, 2m)], Legs(issued));
-        Assert.Equal(0m, await OnHandAsync(early));
+        Assert.Equal(0m, await host.OnHandAsync(early));
 
         Assert.Equal("Inventory:InsufficientStock", await host.ErrorAsync(Post, "stock-movement/adjust",
             body: new { branchId = InventoryHost.BranchA, consumableId, lotId = late, newQuantity = -1 }));
@@ -42,12 +39,12 @@ public class StockTests(InventoryHost host)
             sourceBranchId = InventoryHost.BranchA, destinationBranchId = InventoryHost.BranchB, consumableId, qty = 4, destinationLotNumber = "T1"
         });
         Assert.Equal([InventoryHost.BranchA, InventoryHost.BranchB], legs.EnumerateArray().Select(l => l.GetProperty("branchId").GetString()));
-        Assert.Equal(6m, await OnHandAsync(lot));
-        Assert.Equal(4m, await OnHandAsync(legs[1].GetProperty("lotId").GetString()));
+        Assert.Equal(6m, await host.OnHandAsync(lot));
+        Assert.Equal(4m, await host.OnHandAsync(legs[1].GetProperty("lotId").GetString()));
 
         var reversal = await host.OkAsync(Post, "stock-movement/reverse", body: new { movementId = adjustment.GetProperty("id").GetString() });
         Assert.Equal(-6m, reversal.GetProperty("qty").GetDecimal());
-        Assert.Equal(0m, await OnHandAsync(lot));
+        Assert.Equal(0m, await host.OnHandAsync(lot));
         Assert.Equal("This stock movement has already been reversed.",
             await host.ErrorAsync(Post, "stock-movement/reverse", body: new { movementId = adjustment.GetProperty("id").GetString() }));
         Assert.Equal("Only receipts, issues and adjustments can be reversed.",
@@ -84,7 +81,7 @@ public class StockTests(InventoryHost host)
         Assert.Equal(-2m, counted.GetProperty("lines")[0].GetProperty("variance").GetDecimal());
 
         Assert.Equal(1, (await host.OkAsync(Post, $"stock-count/{id}/close")).GetProperty("status").GetInt32());
-        Assert.Equal(3m, await OnHandAsync(lot));
+        Assert.Equal(3m, await host.OnHandAsync(lot));
         Assert.Equal(1, (await host.OkAsync(Get, $"stock-movement?ConsumableId={consumableId}&Type=2")).GetProperty("totalCount").GetInt32());
         Assert.Equal("Inventory:StockCountNotCounting", await host.ErrorAsync(Post, $"stock-count/{id}/set-counted-qty", body: new { lineId, countedQty = 9 }));
         Assert.Equal(1, (await host.OkAsync(Get, $"stock-count?BranchId={branchId}&Status=1")).GetProperty("totalCount").GetInt32());

@@ -33,7 +33,11 @@ public class InventoryDbContext(DbContextOptions<InventoryDbContext> options) : 
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
         base.OnModelCreating(modelBuilder);
-        modelBuilder.Entity<SupplierEntity>().OwnsMany(x => x.Attachments, WithShadowKey);
+        modelBuilder.Entity<SupplierEntity>().OwnsMany(x => x.Attachments, a =>
+        {
+            WithShadowKey(a);
+            a.WithOwner().HasForeignKey(x => x.SupplierId);
+        });
         modelBuilder.Entity<ServiceBomEntity>().OwnsMany(x => x.Lines, WithShadowKey);
         modelBuilder.Entity<StockLotEntity>().HasQueryFilter(x => !x.IsArchived);
         modelBuilder.Entity<StockCountEntity>().OwnsMany(x => x.Lines, l => l.Property(x => x.Id).ValueGeneratedNever());
@@ -41,7 +45,11 @@ public class InventoryDbContext(DbContextOptions<InventoryDbContext> options) : 
         {
             b.OwnsMany(x => x.Lines, l => l.Property(x => x.Id).ValueGeneratedNever());
             b.OwnsMany(x => x.Approvals, WithShadowKey);
-            b.OwnsMany(x => x.Attachments, WithShadowKey);
+            b.OwnsMany(x => x.Attachments, a =>
+            {
+                WithShadowKey(a);
+                a.WithOwner().HasForeignKey(x => x.PurchaseOrderId);
+            });
         });
     }
 
