@@ -8,6 +8,7 @@ using Volo.Abp.Localization;
 using Volo.Abp.Modularity;
 using Volo.Abp.MultiTenancy;
 using Volo.Abp.Timing;
+using Volo.Abp.Uow;
 using Volo.Abp.Users;
 
 namespace Volo.Abp.Application.Services
@@ -29,6 +30,8 @@ namespace Volo.Abp.Application.Services
         protected ICurrentUser CurrentUser => LazyServiceProvider.LazyGetRequiredService<ICurrentUser>();
 
         protected ICurrentTenant CurrentTenant => LazyServiceProvider.LazyGetRequiredService<ICurrentTenant>();
+
+        protected UnitOfWork CurrentUnitOfWork => LazyServiceProvider.LazyGetRequiredService<UnitOfWork>();
 
         protected IStringLocalizer L => JsonStringLocalizer.For(LocalizationResource);
     }

@@ -122,6 +122,16 @@ namespace Volo.Abp.Uow
             _dbContexts.Clear();
         }
 
+        public async Task RollbackAsync()
+        {
+            foreach (var (dbContext, transaction) in _dbContexts.Values)
+            {
+                dbContext.ChangeTracker.Clear();
+                await transaction.RollbackAsync();
+            }
+            await DisposeAsync();
+        }
+
         public async ValueTask DisposeAsync()
         {
             foreach (var (_, transaction) in _dbContexts.Values)

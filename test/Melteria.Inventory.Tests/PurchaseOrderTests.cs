@@ -42,6 +42,11 @@ public class PurchaseOrderTests(InventoryHost host)
         Assert.Equal((supplierId, 7m), (fromAlert.GetProperty("supplierId").GetString(), fromAlert.GetProperty("lines")[0].GetProperty("orderedQty").GetDecimal()));
         await host.OkAsync(Delete, $"purchase-order/{fromAlert.GetProperty("id").GetString()}", "clerk");
         Assert.Contains("no such an entity", await host.ErrorAsync(Get, $"purchase-order/{fromAlert.GetProperty("id").GetString()}"));
+
+        var north = (await host.OkAsync(Post, "purchase-order", body: new { branchId = InventoryHost.BranchB, supplierId, lines = Array.Empty<object>() })).GetProperty("id").GetString();
+        Assert.Contains("no such an entity", await host.ErrorAsync(Get, $"purchase-order/{north}", "approver"));
+        await host.OkAsync(Post, $"purchase-order/{north}/submit-for-approval", body: new { approverUserIds = new[] { InventoryHost.ApproverId } });
+        await host.OkAsync(Get, $"purchase-order/{north}", "approver");
     }
 
     [Fact]

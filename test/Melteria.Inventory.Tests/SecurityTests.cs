@@ -32,5 +32,7 @@ public class SecurityTests(InventoryHost host)
         Assert.Contains("no such an entity", await host.ErrorAsync(Get, $"stock-lot/{lotB}", "clerk"));
         Assert.Equal("The current user is not allowed to do this.",
             await host.ErrorAsync(Post, "stock-count", "clerk", new { branchId = InventoryHost.BranchB, lines = Array.Empty<object>() }));
+        Assert.Equal("The current user is not allowed to do this.",
+            await host.ErrorAsync(Post, "branch-stock", "clerk", new { branchId = InventoryHost.BranchB, branchName = "North Branch" }));
     }
 }

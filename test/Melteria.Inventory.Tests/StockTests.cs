@@ -39,8 +39,11 @@ public class StockTests(InventoryHost host)
             sourceBranchId = InventoryHost.BranchA, destinationBranchId = InventoryHost.BranchB, consumableId, qty = 4, destinationLotNumber = "T1"
         });
         Assert.Equal([InventoryHost.BranchA, InventoryHost.BranchB], legs.EnumerateArray().Select(l => l.GetProperty("branchId").GetString()));
-        Assert.Equal(6m, await host.OnHandAsync(lot));
-        Assert.Equal(4m, await host.OnHandAsync(legs[1].GetProperty("lotId").GetString()));
+        Assert.Equal("Inventory:InsufficientStock", await host.ErrorAsync(Post, "stock-movement/transfer", body: new
+        {
+            sourceBranchId = InventoryHost.BranchA, destinationBranchId = InventoryHost.BranchB, consumableId, qty = 7, destinationLotNumber = "T1"
+        }));
+        Assert.Equal((6m, 4m), (await host.OnHandAsync(lot), await host.OnHandAsync(legs[1].GetProperty("lotId").GetString())));
 
         var reversal = await host.OkAsync(Post, "stock-movement/reverse", body: new { movementId = adjustment.GetProperty("id").GetString() });
         Assert.Equal(-6m, reversal.GetProperty("qty").GetDecimal());
@@ -85,6 +88,15 @@ public class StockTests(InventoryHost host)
         Assert.Equal(1, (await host.OkAsync(Get, $"stock-movement?ConsumableId={consumableId}&Type=2")).GetProperty("totalCount").GetInt32());
         Assert.Equal("Inventory:StockCountNotCounting", await host.ErrorAsync(Post, $"stock-count/{id}/set-counted-qty", body: new { lineId, countedQty = 9 }));
         Assert.Equal(1, (await host.OkAsync(Get, $"stock-count?BranchId={branchId}&Status=1")).GetProperty("totalCount").GetInt32());
+
+        var archived = (await host.ReceiveAsync(consumableId, 1, "C2", branchId: branchId)).GetProperty("lotId").GetString();
+        var recount = (await host.OkAsync(Post, "stock-count", body: new
+        {
+            branchId, lines = new[] { new { consumableId, lotId = lot, countedQty = 1m }, new { consumableId, lotId = archived, countedQty = 0m } }
+        })).GetProperty("id").GetString();
+        await host.OkAsync(Delete, $"stock-lot/{archived}");
+        Assert.Contains("no such an entity", await host.ErrorAsync(Post, $"stock-count/{recount}/close"));
+        Assert.Equal((0, 3m), ((await host.OkAsync(Get, $"stock-count/{recount}")).GetProperty("status").GetInt32(), await host.OnHandAsync(lot)));
 
         await host.OkAsync(Delete, $"stock-count/{id}");
         Assert.Contains("no such an entity", await host.ErrorAsync(Get, $"stock-count/{id}"));

@@ -11,6 +11,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.EntityFrameworkCore;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
+using Volo.Abp.Authorization;
 using Volo.Abp.Domain.Entities;
 using Volo.Abp.Domain.Repositories;
 
@@ -71,6 +72,11 @@ public class BranchStockAppService : ApplicationService, IBranchStockAppService
     {
         try
         {
+            var branchFilter = await LazyServiceProvider.LazyGetRequiredService<InventoryBranchScope>()
+                .GetEffectiveBranchFilterAsync();
+            if (branchFilter.HasValue && input.BranchId != branchFilter.Value)
+                throw new AbpAuthorizationException();
+
             var args = new CreateBranchStockArgs
             {
                 Id = GuidGenerator.Create(),

@@ -20,6 +20,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
+using Volo.Abp.Domain.Entities;
 using Volo.Abp.Domain.Repositories;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.Identity;
@@ -109,6 +110,10 @@ public class PurchaseOrderAppService : ApplicationService, IPurchaseOrderAppServ
         try
         {
             var entity = await _poRepository.GetAsync(id);
+            var branchFilter = await _branchScope.GetEffectiveBranchFilterAsync();
+            if (branchFilter.HasValue && entity.BranchId != branchFilter.Value &&
+                !(entity.Status == PurchaseOrderStatus.PendingApproval && entity.Approvals.Any(a => a.ApproverUserId == CurrentUser.Id)))
+                throw new EntityNotFoundException(typeof(PurchaseOrderEntity), id);
             return Result.Ok(await ToDtoEnrichedAsync(entity)).ToResultDto();
         }
         catch (Exception ex) { return Result.Fail<PurchaseOrderDto>(ex.Message).ToResultDto(); }

@@ -227,6 +227,7 @@ public class StockCountAppService :
         }
         catch (Exception ex)
         {
+            await CurrentUnitOfWork.RollbackAsync();
             return FluentResults.Result.Fail<StockCountDto>(ex.Message).ToResultDto();
         }
     }

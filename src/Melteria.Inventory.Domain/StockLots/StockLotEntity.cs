@@ -27,7 +27,8 @@ public class StockLotEntity : CreationAuditedAggregateRoot<Guid>, IMultiTenant
         BranchId = args.BranchId,
         LotNumber = args.LotNumber,
         ExpiryDate = args.ExpiryDate,
-        OnHandQuantity = args.OnHandQuantity
+        OnHandQuantity = args.OnHandQuantity,
+        UnitCost = args.UnitCost
     };
 
     public void Increase(decimal qty)

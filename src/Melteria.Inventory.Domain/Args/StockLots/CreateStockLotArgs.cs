@@ -8,4 +8,5 @@ public class CreateStockLotArgs
     public string LotNumber { get; set; }
     public DateTime? ExpiryDate { get; set; }
     public decimal OnHandQuantity { get; set; }
+    public decimal UnitCost { get; set; }
 }

@@ -10,6 +10,7 @@ using Melteria.Inventory.BranchScoping;
 using Melteria.Inventory.Localization;
 using Melteria.Inventory.StockCounts;
 using Melteria.Inventory.StockLots;
+using Volo.Abp;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
 using Volo.Abp.Domain.Repositories;
@@ -125,6 +126,8 @@ public class StockMovementAppService : ApplicationService, IStockMovementAppServ
         // Step 1: FEFO decrement on source
         var legs = await FefoDecrementAsync(
             input.SourceBranchId, input.ConsumableId, input.Qty, StockMovementType.Transfer, input.Reason);
+        if (legs.Any(x => x.LotId == null))
+            throw new BusinessException("Inventory:InsufficientStock");
 
         // Step 2: find/create destination lot and increase
         var destLot = await FindOrCreateLotAsync(
