@@ -281,10 +281,9 @@ public class StockCountAppService :
             return lot?.OnHandQuantity ?? 0m;
         }
 
-        var total = await lotQuery
+        return await lotQuery
             .Where(x => x.BranchId == branchId && x.ConsumableId == consumableId)
             .SumAsync(x => (decimal?)x.OnHandQuantity) ?? 0m;
-        return total;
     }
 
     private async Task<StockLotEntity> FindOrCreateLotAsync(Guid branchId, Guid consumableId)

@@ -82,9 +82,7 @@ public class StockLotAppService : ApplicationService, IStockLotAppService
                 }
             }
 
-            var result = Result.Ok(new PagedResultDto<StockLotDto>(totalCount, dtos));
-
-            return result.ToResultDto();
+            return Result.Ok(new PagedResultDto<StockLotDto>(totalCount, dtos)).ToResultDto();
         }
         catch (Exception ex)
         {
@@ -97,8 +95,7 @@ public class StockLotAppService : ApplicationService, IStockLotAppService
         try
         {
             var entity = await GetScopedEntityAsync(id);
-            var result = Result.Ok(StockLotMapper.ToDto(entity));
-            return result.ToResultDto();
+            return Result.Ok(StockLotMapper.ToDto(entity)).ToResultDto();
         }
         catch (Exception ex)
         {

@@ -44,10 +44,8 @@ public class SupplierAppService : ApplicationService, ISupplierAppService
                 .Take(input.MaxResultCount)
                 .ToListAsync();
 
-            var result = Result.Ok(new PagedResultDto<SupplierDto>(
-                totalCount, SupplierMapper.ToDto(entities)));
-
-            return result.ToResultDto();
+            return Result.Ok(new PagedResultDto<SupplierDto>(
+                totalCount, SupplierMapper.ToDto(entities))).ToResultDto();
         }
         catch (Exception ex)
         {

@@ -54,7 +54,7 @@ public class StockMovementAppService : ApplicationService, IStockMovementAppServ
                 query = query.Where(x => x.ConsumableId == input.ConsumableId.Value);
 
             if (input.Type.HasValue)
-                query = query.Where(x => (int)x.Type == (int)input.Type.Value);
+                query = query.Where(x => x.Type == input.Type.Value);
 
             var totalCount = await query.CountAsync();
             var entities = await query.OrderByDescending(x => x.CreationTime)
